@@ -18,7 +18,7 @@ namespace TelviDor.MCP.Connector
     ///   to confirm they've completed the (heavily web-UI-driven) process.
     /// </summary>
     public record DetectedClient(
-        string      Id,
+        string      ClientId,
         string      DisplayName,
         string?     ConfigPath,             // null = no local config file (browser-based clients)
         ConfigFormat Format,
@@ -38,7 +38,9 @@ namespace TelviDor.MCP.Connector
         /// <summary>Gemini CLI: "httpUrl" instead of "url".</summary>
         GeminiCliHttp,
         /// <summary>Zed: settings.json with context_servers → command array.</summary>
-        ZedContextServer
+        ZedContextServer,
+        /// <summary>Continue: config.json with an "mcpServers" array of { name, command, args }.</summary>
+        ContinueStdio
     }
 
     /// <summary>
