@@ -171,6 +171,14 @@ namespace TelviDor.MCP.Connector
                 found.Add(new DetectedClient("cline", "VS Code (Cline)",
                     clineConfigPath, ConfigFormat.ClineMcpHttp));
 
+            // ── Continue.dev ─────────────────────────────────────────────────────────
+            var continueDir        = Path.Combine(Home, ".continue");
+            var continueConfigPath = Path.Combine(continueDir, "config.json");
+
+            if (Directory.Exists(continueDir) || File.Exists(continueConfigPath))
+                found.Add(new DetectedClient("continue", "Continue.dev",
+                    continueConfigPath, ConfigFormat.ContinueStdio));
+
             return found;
         }
     }

@@ -75,6 +75,8 @@ public static class ConfigMerger
             ["disabled"] = false,
             ["autoApprove"] = new JsonArray(),
         },
+        // Continue appends a named entry to its "mcpServers" array instead.
+        ConfigFormat.ContinueStdio => BuildContinueEntry(apiKey),
         _ => throw new ArgumentOutOfRangeException(nameof(format), format, null),
     };
 
@@ -101,7 +103,9 @@ public static class ConfigMerger
         if (doc[rootKey] is not JsonObject servers) servers = new JsonObject();
 
         var entryJson = BuildEntry(client.Format, apiKey).ToJsonString(WriteOpts);
-        JsonNode? existingNode = servers[EntryKey];
+        JsonNode? existingNode = client.Format == ConfigFormat.ContinueStdio && doc[rootKey] is JsonArray array
+            ? array.ElementAtOrDefault(IndexOfEntry(array))
+            : servers[EntryKey];
         if (existingNode is not null)
         {
             string? existingJson = existingNode.ToJsonString(WriteOpts);
@@ -199,16 +203,7 @@ public static class ConfigMerger
             JsonObject entryEntry = BuildContinueEntry(apiKey);
             string entryStr = entryEntry.ToJsonString(WriteOpts);
 
-            // Find existing telvidor entry by name field.
-            int idx = -1;
-            for (int i = 0; i < serversArray.Count; i++)
-            {
-                if (serversArray[i]?["name"]?.ToString() == EntryKey)
-                {
-                    idx = i;
-                    break;
-                }
-            }
+            int idx = IndexOfEntry(serversArray);
 
             MergeStatus status;
             if (idx >= 0)
@@ -258,6 +253,17 @@ public static class ConfigMerger
         {
             return new MergeResult(client.ClientId, MergeStatus.Failed, null, ex.Message);
         }
+    }
+
+    /// <summary>Find the existing telvidor entry in Continue's array by its name field; -1 if none.</summary>
+    private static int IndexOfEntry(JsonArray servers)
+    {
+        for (int i = 0; i < servers.Count; i++)
+        {
+            if (servers[i]?["name"]?.ToString() == EntryKey)
+                return i;
+        }
+        return -1;
     }
 
     /// <summary>

@@ -86,4 +86,19 @@ public class ConfigMergerTests
         Assert.Null(ConfigMerger.PreviewDiff(client, "k1"));
         Assert.StartsWith("MODIFY", ConfigMerger.PreviewDiff(client, "k2"));
     }
+
+    [Fact]
+    public void Continue_array_keeps_other_servers_and_previews_like_merge()
+    {
+        var client = Client(ConfigFormat.ContinueStdio);
+        File.WriteAllText(client.ConfigPath!, """{ "mcpServers": [ { "name": "other", "command": "other-mcp" } ] }""");
+
+        Assert.Equal(MergeStatus.Added, ConfigMerger.Merge(client, "k1").Status);
+        var servers = Read(client)["mcpServers"]!.AsArray();
+        Assert.Equal(["other", "telvidor"], servers.Select(s => (string?)s!["name"]));
+        Assert.Equal(MergeStatus.AlreadyPresent, ConfigMerger.Merge(client, "k1").Status);
+
+        Assert.Null(ConfigMerger.PreviewDiff(client, "k1"));
+        Assert.StartsWith("MODIFY", ConfigMerger.PreviewDiff(client, "k2"));
+    }
 }

@@ -12,6 +12,7 @@ public class ProgramTests
         string cursorConfig = Path.Combine(cursorDir, "mcp.json");
         Directory.CreateDirectory(cursorDir);
         File.WriteAllText(cursorConfig, """{ "mcpServers": { "other": { "url": "https://other.example/" } } }""");
+        Directory.CreateDirectory(Path.Combine(TestConsole.Home, ".continue"));
 
         var (code, output) = TestConsole.Run("E\n", () => Program.Main(["key123", "--no-pause"]));
 
@@ -20,6 +21,8 @@ public class ProgramTests
         var servers = JsonNode.Parse(File.ReadAllText(cursorConfig))!["mcpServers"]!;
         Assert.NotNull(servers["other"]);
         Assert.Equal("Bearer key123", (string?)servers["telvidor"]!["headers"]!["Authorization"]);
+        var continueDoc = JsonNode.Parse(File.ReadAllText(Path.Combine(TestConsole.Home, ".continue", "config.json")))!;
+        Assert.Equal("telvidor", (string?)continueDoc["mcpServers"]![0]!["name"]);
 
         string written = File.ReadAllText(cursorConfig);
         int fileCount = Directory.GetFiles(cursorDir).Length;
