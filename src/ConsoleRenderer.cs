@@ -37,7 +37,7 @@ public static class ConsoleRenderer
         int nameWidth = Math.Max("Client".Length,
                                  results.Max(r => nameByClientId.GetValueOrDefault(r.ClientId, r.ClientId).Length));
         int statWidth = Math.Max("Status".Length,
-                                 results.Max(r => StatusLabel(r.Status).Length));
+                                 results.Max(r => StatusLabel(r.Status).Length + 2)); // symbol + space + label
 
         string border = "├" + new string('─', nameWidth + 2) + "┼" + new string('─', statWidth + 2) + "┤";
         string top    = "┌" + new string('─', nameWidth + 2) + "┬" + new string('─', statWidth + 2) + "┐";
@@ -65,7 +65,7 @@ public static class ConsoleRenderer
             if (result.Status == MergeStatus.Failed && result.ErrorMessage is not null)
             {
                 string note = "  Error: " + result.ErrorMessage;
-                Console.WriteLine("│ " + Pad(note, nameWidth + statWidth + 5) + " │");
+                Console.WriteLine("│ " + Pad(note, nameWidth + statWidth + 3) + " │");
             }
         }
 

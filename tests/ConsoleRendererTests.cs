@@ -5,7 +5,7 @@ namespace TelviDor.MCP.Connector.Tests;
 public class ConsoleRendererTests
 {
     [Fact]
-    public void PrintSummary_prints_a_failed_merge_error_under_its_row()
+    public void PrintSummary_prints_a_failed_merge_error_under_its_row_inside_the_box()
     {
         var clients = new[]
         {
@@ -23,5 +23,6 @@ public class ConsoleRendererTests
         var lines = output.Split(Environment.NewLine).Where(l => l.Length > 0).ToArray();
         int failedRow = Array.FindIndex(lines, l => l.Contains("Zed") && l.Contains("✗ FAILED"));
         Assert.Contains("Error: boom", lines[failedRow + 1]);
+        Assert.All(lines, l => Assert.Equal(lines[0].Length, l.Length));
     }
 }
