@@ -279,8 +279,9 @@ public static class ConfigMerger
     };
 
     /// <summary>
-    /// Load the JSON config document. Missing file → empty document. Empty, non-object
-    /// or malformed content → treated as an empty document (existed = true).
+    /// Load the JSON config document. Missing file → empty document. Empty or non-object
+    /// content → treated as an empty document (existed = true). Comments and trailing
+    /// commas are read as the clients read them; other malformed content throws.
     /// </summary>
     private static (bool existed, JsonObject doc) LoadConfig(string path)
     {
@@ -291,15 +292,21 @@ public static class ConfigMerger
             string raw = File.ReadAllText(path);
             if (string.IsNullOrWhiteSpace(raw)) return (true, new JsonObject());
 
-            JsonObject? parsed = JsonNode.Parse(raw) as JsonObject;
+            JsonObject? parsed = JsonNode.Parse(raw, documentOptions: ReadOpts) as JsonObject;
             return parsed is not null ? (true, parsed) : (true, new JsonObject());
         }
         catch (JsonException)
         {
-            // Leave the original file alone — caller will create a fresh one at path.
-            return (true, new JsonObject());
+            // Leave the original file alone — overwriting it would drop the user's settings.
+            throw new InvalidOperationException("The config isn't valid JSON, so it was left as it was.");
         }
     }
+
+    private static readonly JsonDocumentOptions ReadOpts = new()
+    {
+        CommentHandling = JsonCommentHandling.Skip,
+        AllowTrailingCommas = true,
+    };
 
     private static readonly JsonSerializerOptions WriteOpts = new()
     {

@@ -40,8 +40,15 @@ public static class Program
                 continue;
             }
             Console.WriteLine();
-            Console.WriteLine(ConfigMerger.PreviewDiff(client, apiKey)
-                              ?? $"{client.DisplayName} is already set up; nothing to change.");
+            try
+            {
+                Console.WriteLine(ConfigMerger.PreviewDiff(client, apiKey)
+                                  ?? $"{client.DisplayName} is already set up; nothing to change.");
+            }
+            catch (InvalidOperationException ex)
+            {
+                Console.WriteLine($"{client.DisplayName}: {ex.Message}");
+            }
         }
 
         ConsoleRenderer.PrintSummary(results, clients);

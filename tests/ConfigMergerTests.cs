@@ -29,16 +29,22 @@ public class ConfigMergerTests
     }
 
     [Fact]
-    public void Merge_replaces_a_malformed_file_and_keeps_its_backup()
+    public void Merge_keeps_settings_of_a_commented_file_and_leaves_a_malformed_one()
     {
         var client = Client(ConfigFormat.McpServersHttp);
-        File.WriteAllText(client.ConfigPath!, "{ not json");
+        File.WriteAllText(client.ConfigPath!, "{\n  // mine\n  \"mcpServers\": { \"other\": { \"command\": \"x\" }, },\n  \"theme\": \"dark\",\n}");
 
+        Assert.Equal(MergeStatus.Added, ConfigMerger.Merge(client, "k").Status);
+        var doc = Read(client);
+        Assert.Equal("dark", (string?)doc["theme"]);
+        Assert.Equal("x", (string?)doc["mcpServers"]!["other"]!["command"]);
+
+        File.WriteAllText(client.ConfigPath!, "{ not json");
         var result = ConfigMerger.Merge(client, "k");
 
-        Assert.Equal(MergeStatus.Added, result.Status);
-        Assert.Equal("{ not json", File.ReadAllText(result.BackupPath!));
-        Assert.NotNull(Read(client)["mcpServers"]!["telvidor"]);
+        Assert.Equal(MergeStatus.Failed, result.Status);
+        Assert.Equal("{ not json", File.ReadAllText(client.ConfigPath!));
+        Assert.Throws<InvalidOperationException>(() => ConfigMerger.PreviewDiff(client, "k"));
     }
 
     [Fact]
