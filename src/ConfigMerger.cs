@@ -108,7 +108,7 @@ public static class ConfigMerger
             : servers[EntryKey];
         if (existingNode is not null)
         {
-            string? existingJson = existingNode.ToJsonString(WriteOpts);
+            string existingJson = existingNode.ToJsonString(WriteOpts);
             if (existingJson == entryJson) return null;
             return $"MODIFY existing \"{EntryKey}\" entry in {client.ConfigPath}\n\n--- current ---\n{existingJson}\n\n+++ proposed ---\n{entryJson}";
         }
@@ -198,28 +198,27 @@ public static class ConfigMerger
         {
             var (existed, doc) = LoadConfig(client.ConfigPath);
             if (doc["mcpServers"] is not JsonArray servers) servers = new JsonArray();
-            JsonArray serversArray = (JsonArray)servers;
 
-            JsonObject entryEntry = BuildContinueEntry(apiKey);
-            string entryStr = entryEntry.ToJsonString(WriteOpts);
+            JsonObject entry = BuildContinueEntry(apiKey);
+            string entryStr = entry.ToJsonString(WriteOpts);
 
-            int idx = IndexOfEntry(serversArray);
+            int idx = IndexOfEntry(servers);
 
             MergeStatus status;
             if (idx >= 0)
             {
-                if (serversArray[idx]!.ToJsonString(WriteOpts) == entryStr)
+                if (servers[idx]!.ToJsonString(WriteOpts) == entryStr)
                     return new MergeResult(client.ClientId, MergeStatus.AlreadyPresent, null, null);
-                serversArray[idx] = entryEntry;
+                servers[idx] = entry;
                 status = MergeStatus.Updated;
             }
             else
             {
-                serversArray.Add(entryEntry);
+                servers.Add(entry);
                 status = MergeStatus.Added;
             }
 
-            doc["mcpServers"] = serversArray;
+            doc["mcpServers"] = servers;
 
             if (JsonNode.Parse(doc.ToJsonString(WriteOpts)) is null)
                 throw new InvalidOperationException("Merged JSON failed round-trip validation.");
