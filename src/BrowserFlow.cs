@@ -104,7 +104,7 @@ namespace TelviDor.MCP.Connector
         {
             // Copy connection details to clipboard for easy paste
             var clipboardText =
-                $"URL: https://api.connectors.example/api/mcp/v1/\n" +
+                "URL: https://api.connectors.example/api/mcp/v1/\n" +
                 $"Authorization: Bearer {apiKey}";
 
             Console.WriteLine();
